@@ -1,0 +1,29 @@
+using OS.OBDII.ViewModels;
+using OS.OBDII.Interfaces;
+
+namespace OS.OBDII.Views;
+
+public partial class UserPIDSPage : ContentPage
+{
+    private UserPIDsPageViewModel ViewModel { get; set; }
+    private IDynamicResourcesService ResourceServices { get; set; }
+
+    public UserPIDSPage()
+	{
+        // Both services are resolved before the XAML loads, so the view model exists when it
+        // becomes the binding context.
+        ViewModel = MauiProgram.Services.GetRequiredService<UserPIDsPageViewModel>();
+        ResourceServices = MauiProgram.Services.GetRequiredService<IDynamicResourcesService>();
+
+		InitializeComponent();
+
+        this.BindingContext = this.ViewModel;
+        // SelectionGrid exists only after InitializeComponent, so its long press, tap and pointer
+        // events are wired to the view model here, not earlier.
+        this.SelectionGrid.LongPressEvent += ViewModel.LongPressHandler;
+        this.SelectionGrid.ItemTapped += ViewModel.ItemTappedHandler;
+        this.SelectionGrid.PointerMoved += ViewModel.OnPointerMove;
+
+        ResourceServices.NotifyPageOpened();
+    }
+}

@@ -8,7 +8,6 @@ using OS.OBDII.Communication;
 using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Windows.Input;
-using CommunityToolkit.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics.Text;
 using OS.OBDII.Interfaces;

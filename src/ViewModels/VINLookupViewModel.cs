@@ -672,7 +672,7 @@ namespace OS.OBDII.ViewModels
         /// </summary>
         private static HttpClient sharedClient { get; set; } = new()
         {
-            BaseAddress = new Uri("https://vpic.nhtsa.dot.gov/api/vehicles/DecodeVINValuesBatch/")
+            BaseAddress = new Uri(Preferences.Get("VinDecoderAddress", "https://vpic.nhtsa.dot.gov/api/vehicles/DecodeVINValuesBatch/"))
         };
         private static async Task GetAsync(HttpClient httpClient)
         {

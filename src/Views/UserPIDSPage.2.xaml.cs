@@ -5,9 +5,7 @@ namespace OS.OBDII.Views
     using Microsoft.Maui.Storage;
     using OS.OBDII.Controls;
     using OS.OBDII.Models;
-    using OS.OBDII.Utilities;
     using OS.OBDII.ViewModels;
-    using CommunityToolkit.Maui.Views;
 
     public partial class UserPIDSPage : ContentPage
     {
@@ -20,7 +18,7 @@ namespace OS.OBDII.Views
             // The grid is its own BindingContext, so its internal bindings resolve against itself.
             pidsGrid.SetBinding(BindableObject.BindingContextProperty,
                 new Binding(".", source: RelativeBindingSource.Self));
-            pidsGrid.SetValue(Layout.PaddingProperty, new Thickness(0d));
+            pidsGrid.SetValue(Microsoft.Maui.Controls.Layout.PaddingProperty, new Thickness(0d));
             // Template bindings resolve against the templated parent, so the "BindingContext."
             // prefix reaches the page's data rather than the grid.
             pidsGrid.SetBinding(UserPIDsDataGrid.EmptyGridStringProperty,

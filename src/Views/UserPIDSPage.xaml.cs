@@ -1,5 +1,6 @@
 using OS.OBDII.ViewModels;
 using OS.OBDII.Interfaces;
+using OS.OBDII.Controls;
 
 namespace OS.OBDII.Views;
 
@@ -25,5 +26,15 @@ public partial class UserPIDSPage : ContentPage
         this.SelectionGrid.PointerMoved += ViewModel.OnPointerMove;
 
         ResourceServices.NotifyPageOpened();
+    }
+
+    /// <summary>
+    /// A plots grid that gets its context redraws the plots it shows.
+    /// </summary>
+    private void LivePlotsGrid_BindingContextChanged(object sender, EventArgs e)
+    {
+        if (sender is LivePlotsGrid grid && grid.ItemsSource != null)
+            foreach (var plot in grid.ItemsSource.OfType<OxyPlot.PlotModel>())
+                plot.InvalidatePlot(false);
     }
 }

@@ -1,11 +1,8 @@
-using CommunityToolkit.Maui.Alerts;
 using System.ComponentModel;
 using Microsoft.Maui.Platform;
 using Microsoft.Maui.Layouts;
 using OS.OBDII.ViewModels;
-using OS.OBDII.Constants;
 using OS.OBDII.Converters;
-using OS.OBDII.AlertServices;
 using OS.OBDII.Interfaces;
 using OS.OBDII.Behaviors;
 using OS.OBDII.Controls;
@@ -16,10 +13,6 @@ namespace OS.OBDII.Views;
 
 [DesignTimeVisible(false)]
 public partial class VINLookupPage : ContentPage {
-	public VINLookupPage() {
-		InitializeComponent();
-	}
-
 	private void InitializeComponent() {
 		var invertedBoolConverter = new InvertedBoolConverter();
 

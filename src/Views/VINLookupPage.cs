@@ -1,9 +1,8 @@
-using MIVARA.OBDII.Models;
+using OS.OBDII.Models;
 using System.ComponentModel;
 
-namespace MIVARA.OBDII.Views;
+namespace OS.OBDII.Views;
 
-[DesignTimeVisible(false)]
 public partial class VINLookupPage : ContentPage
 {
     private Interfaces.IViewModel viewModel;

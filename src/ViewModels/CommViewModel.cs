@@ -1,0 +1,156 @@
+using Microsoft.Maui.Storage;
+using OS.OBDII.Communication;
+using OS.OBDII.Interfaces;
+
+namespace OS.OBDII.ViewModels
+{
+    public class ProtocolItem
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Base of the view models that talk to the adapter: the channel, the queue of steps, the
+    /// reply timeout with its retries, and the status the header and status line show.
+    /// </summary>
+    public abstract class CommViewModel : BaseViewModel_AdSupport
+    {
+        /// <summary>
+        /// How long a reply may take before OnCommTimeout runs.
+        /// </summary>
+        public const int CommTimeoutMilliseconds = 2000;
+
+        private bool isCommunicating, dataIsTransmitting, errorExists;
+        private string statusMessage = string.Empty, emptyGridMessage = string.Empty;
+
+        protected CommViewModel(IOBDIICommonUI appShell) : base(appShell)
+        {
+            _CommTimer = new Timer(_ => OnCommTimeout(this), null, Timeout.Infinite, Timeout.Infinite);
+        }
+
+        protected abstract OBD2DeviceAdapter OBD2Adapter { get; }
+
+        /// <summary>
+        /// Cold tasks, started one after another as each step of the exchange ends.
+        /// </summary>
+        protected Queue<Task> ActionQueue { get; } = new Queue<Task>();
+
+        protected string _LastSentCommand;
+        protected Timer _CommTimer;
+        protected int _RetryCounter;
+        protected int ConnectTimeoutCount;
+        protected bool IsConnecting;
+        protected readonly object dLock = new object();
+
+        protected abstract Task OnCommunicationEvent(object sender, ChannelEventArgs e);
+
+        protected abstract void OnAdapterEvent(object sender, OBD2AdapterEventArgs e);
+
+        protected virtual void OnCommTimeout(object sender)
+        {
+        }
+
+        /// <summary>
+        /// Restarts the reply timeout; a reply that arrived also resets the retries.
+        /// </summary>
+        public void ResetCommTimout(bool resetRetries = true)
+        {
+            if (resetRetries)
+                _RetryCounter = 0;
+            _CommTimer.Change(CommTimeoutMilliseconds, Timeout.Infinite);
+        }
+
+        public void CancelCommTimout()
+        {
+            _CommTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Subscribes the adapter's and the channel's events, then opens the channel; the
+        /// ConnectionOpen event starts the first queued action.
+        /// </summary>
+        protected void Open()
+        {
+            OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
+            OBD2Adapter.OBD2AdapterEvent += OnAdapterEvent;
+            AppShell.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
+            AppShell.CommunicationService.CommunicationEvent += OnCommunicationEvent;
+            IsConnecting = true;
+            Task.Run(AppShell.CommunicationService.Open);
+        }
+
+        protected async Task SendRequest(string request)
+        {
+            _LastSentCommand = request;
+            DataIsTransmitting = true;
+            await AppShell.CommunicationService.Send(request);
+        }
+
+        public virtual void CloseCommService()
+        {
+            CancelCommTimout();
+            IsConnecting = false;
+            AppShell.CommunicationService.Close();
+        }
+
+        public virtual bool IsCommunicating
+        {
+            get => isCommunicating;
+            set => SetProperty(ref isCommunicating, value);
+        }
+
+        public bool DataIsTransmitting
+        {
+            get => dataIsTransmitting;
+            set => SetProperty(ref dataIsTransmitting, value);
+        }
+
+        public bool ErrorExists
+        {
+            get => errorExists;
+            set => SetProperty(ref errorExists, value);
+        }
+
+        public string StatusMessage
+        {
+            get => statusMessage;
+            set => SetProperty(ref statusMessage, value);
+        }
+
+        public string EmptyGridMessage
+        {
+            get => emptyGridMessage;
+            set => SetProperty(ref emptyGridMessage, value);
+        }
+
+        public virtual bool UseMetric
+        {
+            get => AppShell.UseMetric;
+            set
+            {
+                AppShell.UseMetric = value;
+                OnPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// The protocol the adapter is set to (ATSP); 0 lets it search.
+        /// </summary>
+        public ProtocolItem SelectedProtocol => new ProtocolItem { Id = Preferences.Get("ProtocolId", 0) };
+
+        protected void ActivityLEDOff() => DataIsTransmitting = false;
+
+        protected void SendHapticFeedback() => AppShell.SendHapticFeedback();
+
+        public virtual void Back()
+        {
+            CloseCommService();
+        }
+
+        public void Start()
+        {
+            IsBusy = false;
+        }
+    }
+}

@@ -81,7 +81,7 @@ namespace OS.OBDII.ViewModels
                         base.IsBusy = true;
                         using (ViewModelEventArgs args = new ViewModelEventArgs())
                         {
-                            args.EventType = ViewModelEventEventTypes.ModelChangePage;
+                            args.EventType = ViewModelEventEventTypes.Navigate;
                             args.dataObject = "HomePage";
                             ModelEvent(this, args);
                         }

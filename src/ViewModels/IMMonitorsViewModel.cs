@@ -136,6 +136,8 @@ namespace OS.OBDII.ViewModels
                ReadinessMonitors.Remove(ReadinessMonitors.Where(rm => rm.Code == code)
                   .FirstOrDefault());
 
+            if (e.EventType == OBD2AdapterEventTypes.PropertyChanged && e.propertyName == nameof(DTCCount)) { DTCCount = (int)e.dataObject; }
+
             // A response with no Mode 06 results leaves the grid untouched rather than clearing
             // it.
             if (e.mode06Results == null) { return; }
@@ -835,6 +837,7 @@ namespace OS.OBDII.ViewModels
       public ICommand StartStopCommand => new Command(
          () =>
          {
+            if (!IsCommunicating) { RunButtonText = "Stop"; StartMonitors().Start(); return; }
             CloseCommService();
             RunButtonText = "Start";
          },

@@ -1355,7 +1355,7 @@ namespace OS.OBDII.ViewModels
 		/// </summary>
 		/// <value>The run command.</value>
 		public ICommand StartStopCommand => new Command(
-			Back, () => CanStartStop);
+			() => { if (IsLive) Back(); else { RunButtonText = "Stop"; StartMonitors(); } }, () => CanStartStop);
 
 		private async Task StartMonitors()
 		{

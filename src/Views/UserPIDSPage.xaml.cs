@@ -16,6 +16,10 @@ public partial class UserPIDSPage : ContentPage
         ViewModel = MauiProgram.Services.GetRequiredService<UserPIDsPageViewModel>();
         ResourceServices = MauiProgram.Services.GetRequiredService<IDynamicResourcesService>();
 
+        // The live view shows the values grid, or the plots grid when plots are on.
+        Resources.Add("ScalarView", new ControlTemplate(CreatePIDsGridTemplateContent));
+        Resources.Add("PlotView", new ControlTemplate(CreateLivePlotsGridTemplate().CreateContent));
+
 		InitializeComponent();
 
         this.BindingContext = this.ViewModel;

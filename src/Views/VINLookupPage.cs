@@ -74,9 +74,9 @@ public partial class VINLookupPage : ContentPage
         var arg = e.EventType;
         switch (arg)
         {
-            // An "Exit" request arrives as a NotSet event carrying the string "Exit"; any other
-            // payload is ignored.
-            case ViewModelEventEventTypes.NotSet:
+            // An "Exit" request arrives as a NavigationRequest event carrying the string "Exit"; any
+            // other payload is ignored.
+            case ViewModelEventEventTypes.NavigationRequest:
                 if (e.dataObject is string str)
                 {
                     if (str == "Exit")

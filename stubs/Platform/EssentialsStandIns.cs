@@ -100,3 +100,19 @@ public sealed class DeviceDisplayStandIn : IDeviceDisplay
 
     public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
 }
+
+/// <summary>
+/// Stand-in for the platform's named font sizes (Small, Medium, Large...), in device units.
+/// </summary>
+public sealed class FontNamedSizeStandIn : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+{
+    public double GetNamedSize(Microsoft.Maui.Controls.NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        Microsoft.Maui.Controls.NamedSize.Micro => 10,
+        Microsoft.Maui.Controls.NamedSize.Small or Microsoft.Maui.Controls.NamedSize.Caption => 12,
+        Microsoft.Maui.Controls.NamedSize.Medium or Microsoft.Maui.Controls.NamedSize.Subtitle => 16,
+        Microsoft.Maui.Controls.NamedSize.Large or Microsoft.Maui.Controls.NamedSize.Header => 20,
+        Microsoft.Maui.Controls.NamedSize.Title => 24,
+        _ => 14,
+    };
+}

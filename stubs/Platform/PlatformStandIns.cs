@@ -33,5 +33,6 @@ public static class PlatformStandIns
         CallInternal(typeof(Microsoft.Maui.ApplicationModel.Browser), "SetDefault", Browser);
         CallInternal(typeof(HapticFeedback), "SetDefault", Haptics);
         CallInternal(typeof(DeviceDisplay), "SetCurrent", new DeviceDisplayStandIn(width, height, density));
+        Microsoft.Maui.Controls.DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new FontNamedSizeStandIn());
     }
 }

@@ -61,16 +61,18 @@ string ButtonText(Button button) => !string.IsNullOrEmpty(button.Text) ? button.
 void Show() => Console.WriteLine(ui.Invoke(() =>
 {
     var lines = new List<string> { $"===== {Current().GetType().Name}: {Current().Title} =====" };
+    CheckBox lastBox = null;
     foreach (var element in Visible(Current()))
     {
         string text = Describe(element);
         if (text == null)
             continue;
         // A box and its row's label share a line.
-        if (lines[^1] is "[x]" or "[ ]" && element is Label)
+        if (lines[^1] is "[x]" or "[ ]" && element is Label && lastBox?.Parent is HorizontalStackLayout row && row.Children[0] == lastBox)
             lines[^1] += " " + text;
         else
             lines.Add(text);
+        lastBox = element as CheckBox ?? lastBox;
     }
     return string.Join(Environment.NewLine, lines);
 }));

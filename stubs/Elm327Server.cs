@@ -31,6 +31,11 @@ public sealed class Elm327Server : IDisposable
     /// </summary>
     public bool UnableToConnect { get; set; }
 
+    /// <summary>
+    /// Prints each request and reply.
+    /// </summary>
+    public bool Log { get; set; }
+
     public void Start()
     {
         listener.Start();
@@ -54,11 +59,13 @@ public sealed class Elm327Server : IDisposable
         public int Protocol;
     }
 
+    // The chip keeps its settings while the adapter is powered, whoever connects.
+    private readonly Settings settings = new();
+
     private async Task Serve(TcpClient client)
     {
         using var _ = client;
         var stream = client.GetStream();
-        var settings = new Settings();
         var line = new StringBuilder();
         var buffer = new byte[256];
         try
@@ -78,7 +85,11 @@ public sealed class Elm327Server : IDisposable
                     string reply = Answer(command, settings);
                     if (reply == null)
                         continue;
+                    // The bus takes its time to answer.
+                    await Task.Delay(20, stop.Token);
                     string eol = settings.Linefeeds ? "\r\n" : "\r";
+                    if (Log)
+                        Console.WriteLine($"ELM327 <- {command} -> {reply.Replace("\r", " | ")}");
                     string text = (settings.Echo ? command + eol : "") + reply.Replace("\r", eol) + eol + eol + ">";
                     await stream.WriteAsync(Encoding.ASCII.GetBytes(text), stop.Token);
                 }

@@ -822,6 +822,7 @@ namespace OS.OBDII.ViewModels
 									else
 									{
 										SupportedPIDS.Add(s);
+										s.PropertyChanged += SupportedPIDSelectionChanged;
 									}
 								});
 							}

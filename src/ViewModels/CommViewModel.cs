@@ -84,6 +84,8 @@ namespace OS.OBDII.ViewModels
         {
             _LastSentCommand = request;
             DataIsTransmitting = true;
+            // Every request waits for its reply; the retries counted so far are kept.
+            ResetCommTimout(false);
             await AppShell.CommunicationService.Send(request);
         }
 

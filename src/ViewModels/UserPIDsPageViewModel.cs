@@ -267,7 +267,7 @@ namespace OS.OBDII.ViewModels
                             await MainThread.InvokeOnMainThreadAsync(() =>
                             {
                                 pid.Value = value.Value;
-                                var plot = PlotData.FirstOrDefault(p => p.Id == pid.Code && p.Title == pid.Name);
+                                var plot = PlotData.ElementAtOrDefault(SelectedPIDS.IndexOf(pid));
                                 plot?.AddDataPoint(value.Value);
                                 if (UsePlots)
                                     plot?.InvalidatePlot(true);

@@ -32,6 +32,33 @@ public partial class UserPIDSPage : ContentPage
         ResourceServices.NotifyPageOpened();
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        ViewModel.ModelEvent += OnViewModelEvent;
+        ViewModel.Start();
+    }
+
+    protected override void OnDisappearing()
+    {
+        ViewModel.ModelEvent -= OnViewModelEvent;
+        base.OnDisappearing();
+    }
+
+    protected override bool OnBackButtonPressed()
+    {
+        ViewModel.Stop();
+        return base.OnBackButtonPressed();
+    }
+
+    private void OnViewModelEvent(object sender, Models.ViewModelEventArgs e)
+    {
+        if (e.EventType == Models.ViewModelEventEventTypes.ChangePage && (e.dataObject as string) == "LiveHomePage")
+            Navigation.PopAsync(false);
+        else if (e.EventType == Models.ViewModelEventEventTypes.NavigatePage && (e.dataObject as string) == "EditPID" && ViewModel.PIDToEdit != null)
+            Navigation.PushAsync(new UserPIDEditPage(ViewModel, ViewModel.PIDToEdit), false);
+    }
+
     /// <summary>
     /// A plots grid that gets its context redraws the plots it shows.
     /// </summary>

@@ -1,3 +1,4 @@
+using System.Text;
 using Microsoft.Maui.Storage;
 using OS.OBDII.Communication;
 using OS.OBDII.Interfaces;
@@ -42,6 +43,7 @@ namespace OS.OBDII.ViewModels
         protected int ConnectTimeoutCount;
         protected bool IsConnecting;
         protected readonly object dLock = new object();
+        private readonly StringBuilder replyChunks = new StringBuilder();
 
         protected abstract Task OnCommunicationEvent(object sender, ChannelEventArgs e);
 
@@ -77,7 +79,40 @@ namespace OS.OBDII.ViewModels
             AppShell.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
             AppShell.CommunicationService.CommunicationEvent += OnCommunicationEvent;
             IsConnecting = true;
+            replyChunks.Clear();
             Task.Run(AppShell.CommunicationService.Open);
+        }
+
+        /// <summary>
+        /// The channel is open: the first queued action starts.
+        /// </summary>
+        protected void StartFirstAction()
+        {
+            IsConnecting = false;
+            if (ActionQueue.Count > 0)
+                ActionQueue.Dequeue().Start();
+        }
+
+        /// <summary>
+        /// Gathers a reply's chunks; true once the adapter's prompt ends it, with the whole reply.
+        /// A reply that is the adapter's own message (NO DATA, UNABLE TO CONNECT...) is an error:
+        /// it becomes the status and the channel closes.
+        /// </summary>
+        protected bool TakeReply(byte[] data, out string reply)
+        {
+            replyChunks.Append(Encoding.ASCII.GetString(data));
+            ActivityLEDOff();
+            reply = null;
+            if (data[^1] != OBD2Device.PROMPT)
+                return false;
+            reply = replyChunks.ToString();
+            replyChunks.Clear();
+            if (!OBD2Device.CheckForDongleMessages(reply, out string message))
+                return true;
+            ErrorExists = true;
+            StatusMessage = message;
+            CloseCommService();
+            return false;
         }
 
         protected async Task SendRequest(string request)

@@ -14,7 +14,6 @@ namespace OS.OBDII.ViewModels
     /// </summary>
     public class SnapshotViewModel : CommViewModel, IViewModel
     {
-        private readonly StringBuilder rawStringData = new StringBuilder();
         private string vin = string.Empty, distSinceReset = string.Empty, distWithDTC = string.Empty, systemProtocolDescription = string.Empty;
         private string runButtonText = "Get Status";
         private int dtcCount;
@@ -105,24 +104,11 @@ namespace OS.OBDII.ViewModels
             switch (e.Event)
             {
                 case CommunicationEvents.ConnectionOpen:
-                    IsConnecting = false;
-                    if (ActionQueue.Count > 0)
-                        ActionQueue.Dequeue().Start();
+                    StartFirstAction();
                     break;
                 case CommunicationEvents.DataReceived:
-                    rawStringData.Append(Encoding.ASCII.GetString(e.data));
-                    ActivityLEDOff();
-                    if (e.data[^1] != OBD2Device.PROMPT)
+                    if (!TakeReply(e.data, out string reply))
                         return;
-                    string reply = rawStringData.ToString();
-                    rawStringData.Clear();
-                    if (OBD2Device.CheckForDongleMessages(reply, out string message))
-                    {
-                        ErrorExists = true;
-                        StatusMessage = EmptyGridMessage = message;
-                        CloseCommService();
-                        return;
-                    }
                     ResetCommTimout(true);
                     OBD2Adapter.ParseResponse(reply);
                     string request = OBD2Adapter.GetNextQueuedRequest(true);
@@ -141,6 +127,8 @@ namespace OS.OBDII.ViewModels
                     ActivityLEDOff();
                     if (!ErrorExists)
                         StatusMessage = "Ready";
+                    else
+                        EmptyGridMessage = StatusMessage;
                     break;
                 case CommunicationEvents.NotConnected:
                     CloseCommService();

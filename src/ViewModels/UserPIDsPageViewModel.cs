@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Text;
 using System.Text.Json;
 using System.Windows.Input;
 using OS.OBDII.Communication;
@@ -15,7 +14,6 @@ namespace OS.OBDII.ViewModels
     public class UserPIDsPageViewModel : CommViewModel
     {
         public const string UserPIDsKey = "UserPIDs";
-        private readonly StringBuilder rawStringData = new StringBuilder();
         private readonly DataPlotModel[] PlotArray = { new DataPlotModel(), new DataPlotModel(), new DataPlotModel(), new DataPlotModel() };
         private UserPID pidToEdit;
         private bool usePlots, isLive;
@@ -197,7 +195,6 @@ namespace OS.OBDII.ViewModels
             StatusMessage = $"Connecting to {AppShell.CommunicationService.DeviceName}";
             pollIndex = 0;
             currentHeader = null;
-            rawStringData.Clear();
             ActionQueue.Clear();
             ActionQueue.Enqueue(new Task(async () =>
             {
@@ -237,24 +234,11 @@ namespace OS.OBDII.ViewModels
             switch (e.Event)
             {
                 case CommunicationEvents.ConnectionOpen:
-                    IsConnecting = false;
-                    if (ActionQueue.Count > 0)
-                        ActionQueue.Dequeue().Start();
+                    StartFirstAction();
                     break;
                 case CommunicationEvents.DataReceived:
-                    rawStringData.Append(Encoding.ASCII.GetString(e.data));
-                    ActivityLEDOff();
-                    if (e.data[^1] != OBD2Device.PROMPT)
+                    if (!TakeReply(e.data, out string reply))
                         return;
-                    string reply = rawStringData.ToString();
-                    rawStringData.Clear();
-                    if (OBD2Device.CheckForDongleMessages(reply, out string message))
-                    {
-                        ErrorExists = true;
-                        StatusMessage = message;
-                        Stop();
-                        return;
-                    }
                     ResetCommTimout(true);
                     if (OBD2Adapter.CurrentQueueSet == QueueSets.normal && OBD2Adapter.CurrentRequest == DeviceRequestType.spn && SelectedPIDS.Count > 0)
                     {

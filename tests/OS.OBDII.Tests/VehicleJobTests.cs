@@ -102,6 +102,21 @@ public class VehicleJobTests
     }
 
     [Fact]
+    public void SnapshotEndsOnAnAdapterMessageAndShowsIt()
+    {
+        Window();
+        Tap("Snapshot");
+        Wait(() => CurrentPage is SnapshotPage);
+        var vm = (SnapshotViewModel)CurrentPage.BindingContext;
+        Elm.UnableToConnect = true;
+        Tap("Get Status");
+        Wait(() => vm.EmptyGridMessage == "UNABLE TO CONNECT" && !vm.IsCommunicating);
+        Assert.True(vm.ErrorExists);
+        Assert.Equal("UNABLE TO CONNECT", vm.StatusMessage);
+        Elm.UnableToConnect = false;
+    }
+
+    [Fact]
     public void VinLookupDecodesReadsAndRejects()
     {
         var vm = new VINLookupViewModel(AppShellModel.Instance, "");

@@ -14,6 +14,7 @@ namespace OS.OBDII.Communication
     {
         private readonly IOBDIICommonUI appShell;
         private readonly Queue<(DeviceRequestType Type, string Code)> queue = new();
+        private string currentCode = string.Empty;
 
         public OBD2DeviceAdapter(IOBDIICommonUI appShell)
         {
@@ -158,8 +159,6 @@ namespace OS.OBDII.Communication
             else
                 Raise(new OBD2AdapterEventArgs { EventType = OBD2AdapterEventTypes.ECUList, dataObject = ECUList });
         }
-
-        private string currentCode = string.Empty;
 
         /// <summary>
         /// Names the O2 sensor PIDs by bank and sensor from the sensors-present bitmap.

@@ -13,17 +13,17 @@ namespace OS.OBDII.Controls
     {
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(DataGridBase), null, propertyChanged: OnItemsSourceChanged);
         public static readonly BindableProperty EmptyGridStringProperty = BindableProperty.Create(nameof(EmptyGridString), typeof(string), typeof(DataGridBase), string.Empty);
-        public static readonly BindableProperty MonitorTitleProperty = BindableProperty.Create(nameof(MonitorTitle), typeof(string), typeof(DataGridBase), string.Empty);
+        public static readonly BindableProperty MonitorTitleProperty = BindableProperty.Create(nameof(MonitorTitle), typeof(string), typeof(DataGridBase), string.Empty,
+            propertyChanged: (grid, oldValue, newValue) => ((DataGridBase)grid).title.IsVisible = !string.IsNullOrEmpty(newValue as string));
 
         protected readonly VerticalStackLayout Header = new VerticalStackLayout();
         protected readonly VerticalStackLayout Rows = new VerticalStackLayout();
         private readonly Label emptyLabel = new Label();
+        private readonly Label title = new Label { FontAttributes = FontAttributes.Bold, IsVisible = false };
 
         protected DataGridBase()
         {
-            var title = new Label { FontAttributes = FontAttributes.Bold };
             title.SetBinding(Label.TextProperty, new Binding(nameof(MonitorTitle), source: this));
-            title.SetBinding(IsVisibleProperty, new Binding(nameof(MonitorTitle), source: this, converter: new FuncConverter(v => !string.IsNullOrEmpty(v as string))));
             Header.Children.Add(title);
             emptyLabel.SetBinding(Label.TextProperty, new Binding(nameof(EmptyGridString), source: this));
             Children.Add(Header);
@@ -54,17 +54,6 @@ namespace OS.OBDII.Controls
 
         private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
             => emptyLabel.IsVisible = ItemsSource == null || !ItemsSource.Cast<object>().Any();
-    }
-
-    internal class FuncConverter : IValueConverter
-    {
-        private readonly Func<object, object> convert;
-
-        public FuncConverter(Func<object, object> convert) => this.convert = convert;
-
-        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => convert(value);
-
-        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
     }
 
     /// <summary>

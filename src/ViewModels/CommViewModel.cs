@@ -95,7 +95,7 @@ namespace OS.OBDII.ViewModels
 
         /// <summary>
         /// Gathers a reply's chunks; true once the adapter's prompt ends it, with the whole reply.
-        /// A reply that is the adapter's own message (NO DATA, UNABLE TO CONNECT...) is an error:
+        /// A reply that is the adapter's own message (UNABLE TO CONNECT, BUS ERROR...) is an error:
         /// it becomes the status and the channel closes.
         /// </summary>
         protected bool TakeReply(byte[] data, out string reply)

@@ -16,8 +16,7 @@ public static class MauiProgram
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>();
 #if ANDROID
-        builder.ConfigureMauiHandlers(handlers => handlers.AddHandler<Controls.AdMobView, PartialClasses.AdMobViewHandler>()
-            .AddHandler<Controls.OSHapticButton, PartialClasses.OSHapticButtonHandler>());
+        builder.ConfigureMauiHandlers(handlers => handlers.AddHandler<Controls.AdMobView, PartialClasses.AdMobViewHandler>());
 #endif
         builder.Services.AddSingleton<IOBDIICommonUI>(AppShellModel.Instance);
         builder.Services.AddSingleton<UserPIDsPageViewModel>();

@@ -27,6 +27,8 @@ namespace OS.OBDII.Models
     {
         public double Minimum_Metric { get; set; }
         public double Maximum_Metric { get; set; }
+        public double Minimum_English { get; set; }
+        public double Maximum_English { get; set; }
     }
 
     /// <summary>
@@ -82,7 +84,7 @@ namespace OS.OBDII.Models
 
         public int ResponseByteCount { get; set; } = 1;
 
-        public PidRange Range { get; set; } = new PidRange { Minimum_Metric = 0, Maximum_Metric = 100 };
+        public PidRange Range { get; set; } = new PidRange { Minimum_Metric = 0, Maximum_Metric = 100, Minimum_English = 0, Maximum_English = 100 };
 
         /// <summary>
         /// False for PIDs that describe the vehicle rather than give a live value (bitmaps,

@@ -66,7 +66,7 @@ namespace OS.OBDII.Models
                 {
                     MetricUnitDescriptor = def.Metric,
                     EnglishUnitDescriptor = def.English,
-                    Range = new PidRange { Minimum_Metric = def.Min, Maximum_Metric = def.Max },
+                    Range = new PidRange { Minimum_Metric = def.Min, Maximum_Metric = def.Max, Minimum_English = ToEnglish(def.Min, def.Metric), Maximum_English = ToEnglish(def.Max, def.Metric) },
                     DecimalPlaces = def.Decimals,
                     CanPlot = def.CanPlot,
                 };
@@ -78,7 +78,7 @@ namespace OS.OBDII.Models
             {
                 MetricUnitDescriptor = code >= 0x34 ? "mA" : "V",
                 EnglishUnitDescriptor = code >= 0x34 ? "mA" : "V",
-                Range = new PidRange { Minimum_Metric = min, Maximum_Metric = max },
+                Range = new PidRange { Minimum_Metric = min, Maximum_Metric = max, Minimum_English = min, Maximum_English = max },
                 DecimalPlaces = 3,
             };
     }

@@ -104,6 +104,7 @@ namespace OS.OBDII.PartialClasses
 			view.AdListener = adListener;
 
             view.LoadAd(adBuilder.Build()!);
+			adView = view;
 
             return view;
 		}
@@ -131,6 +132,7 @@ namespace OS.OBDII.PartialClasses
 			view.AdListener = adListener;
 
             view.LoadAd(adBuilder.Build()!);
+			adView = view;
 			return view;
 		}
 
@@ -174,6 +176,7 @@ namespace OS.OBDII.PartialClasses
 			view.AdListener = adListener;
 
 			view.LoadAd(adBuilder.Build()!);
+			adView = view;
 
 			return view;
 		}
@@ -221,12 +224,11 @@ namespace OS.OBDII.PartialClasses
 				// Unsubscribes the old listener so a replaced view cannot report its height here.
 				adListener.AdLoaded -= OnAdLoaded;
             }
-			adView = null;
-
             adView?.AdListener?.Dispose();
 			adView?.ClearDisappearingChildren();
             adView?.Destroy();
 			adView?.Dispose();
+			adView = null;
 		}
 
 		public void Dispose()
@@ -258,7 +260,7 @@ namespace OS.OBDII.PartialClasses
 			Dispose(false);
 		}
 
-        public static IPropertyMapper PropertyMapper = new PropertyMapper<OSHapticButton, OSHapticButtonHandler>(ButtonHandler.Mapper)
+        public static IPropertyMapper PropertyMapper = new PropertyMapper<AdMobView, AdMobViewHandler>(ViewHandler.ViewMapper)
 		{
 			 ["Height"] = MapHeight
 		};

@@ -89,7 +89,8 @@ namespace OS.OBDII.ViewModels
          ActivityLEDOff();
 
          // Post-increment: the check sees the old value, so retries happen for counter values 0
-         // through 4 and the sixth timeout takes the failure branch.
+         // through 4 and the sixth timeout in a row takes the failure branch (a complete reply
+         // resets the count).
          if (_RetryCounter++ < 5)
          {
             ResetCommTimout(false);
@@ -198,8 +199,8 @@ namespace OS.OBDII.ViewModels
 
       /// <summary>
       /// Single handler for all channel events; it advances the state machine Initialize -&gt; Mode
-      /// 06 queue, and Monitor for reset actions. Any exception is swallowed, so a failed step
-      /// simply stops the sequence.
+      /// 06 queue, and Monitor for reset actions. An exception ends the session and shows its
+      /// message.
       /// </summary>
       protected async override Task OnCommunicationEvent(object sender, ChannelEventArgs e)
       {
@@ -328,6 +329,7 @@ namespace OS.OBDII.ViewModels
                      }
 
                      CancelCommTimout();
+                     _RetryCounter = 0;
 
                      // A stop request is honored only once a full response has arrived, so the
                      // adapter is not cut off mid-reply.
@@ -561,8 +563,12 @@ namespace OS.OBDII.ViewModels
                default: break;
             }
          }
-         catch (Exception)
+         catch (Exception ex)
          {
+            ErrorExists = true;
+            StatusMessage = EmptyGridMessage = ex.Message;
+            CloseCommService();
+            RunButtonText = "Start";
          }
       } // End of method OnCommunicationEvent
 

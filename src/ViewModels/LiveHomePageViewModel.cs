@@ -300,6 +300,9 @@ namespace OS.OBDII.ViewModels
             PlotModel.Padding = new OxyThickness(7);
             PlotModel.Title = "Input Data";
             PlotModel.TitleHorizontalAlignment = OxyPlot.TitleHorizontalAlignment.CenteredWithinPlotArea;
+            // The window starts full, points 0..98, so the first tick has a point to drop.
+            for (int x = 0; x < plotXVal; x++)
+                PlotModel.AddDataPoint(x, 0);
 
             _timer = new System.Threading.Timer(OnPointDataArrived_FIFO, null, 10, 10);
 
@@ -307,17 +310,16 @@ namespace OS.OBDII.ViewModels
 
         }
         /// <summary>
-        /// Timer callback for the fixed-length chart. The work runs on a pool thread, and the timer
-        /// is paused until the update finishes.
+        /// Timer callback for the fixed-length chart. The timer is paused before the work is
+        /// queued to a pool thread, and stays paused until the update finishes.
         /// </summary>
         private void OnPointDataArrived_FIFO(Object state)
         {
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
             Task.Run(() =>
             {
                 try
                 {
-                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
-
                     // Next(-100, 100) gives -100..99, so after dividing by 100, Y lies in
                     // -1.00..0.99.
                     plotYVal = r.Next(-100, 100);
@@ -325,8 +327,7 @@ namespace OS.OBDII.ViewModels
                     plotYVal /= 100;
 
                     // The oldest point is removed before the new one is added, so the series
-                    // length never changes. If there are no points, this throws, the catch
-                    // swallows it and the timer is not re-armed.
+                    // length never changes.
                     PlotModel.Points.RemoveAt(0);
                     PlotModel.AddDataPoint(plotXVal, plotYVal);
                     plotXVal++;
@@ -338,7 +339,8 @@ namespace OS.OBDII.ViewModels
                 }
                 catch (Exception)
                 {
-
+                    // A failed update skips this point; the chart goes on with the next tick.
+                    _timer.Change(timeout, timeout);
                 }
             });
         }

@@ -1498,7 +1498,7 @@ namespace OS.OBDII.ViewModels
 							if (UseMetric)
 								PlotArray[plotIndex].Axes[1].Zoom(sel.Range.Minimum_Metric, sel.Range.Maximum_Metric);
 							else
-								PlotArray[plotIndex].Axes[1].Zoom(sel.Range.Minimum_Metric, sel.Range.Maximum_Metric);
+								PlotArray[plotIndex].Axes[1].Zoom(sel.Range.Minimum_English, sel.Range.Maximum_English);
 
 							// Wait() makes each add finish on the main thread before the next
 							// selection is processed. plotIndex is then already incremented when

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Linq;
@@ -475,6 +476,10 @@ namespace OS.OBDII.ViewModels
             }
             catch (Exception ex)
             {
+                this.ErrorExists = true;
+                this.StatusMessage =
+                    this.EmptyGridMessage = ex.Message;
+                CloseCommService();
             }
             finally
             {
@@ -604,6 +609,8 @@ namespace OS.OBDII.ViewModels
                                     IsBusy = false;
                                     IsCommunicating = false;
                                 });
+                        // The lookup clears the busy flag when it ends.
+                        return;
                     }
                 }
              
@@ -818,9 +825,8 @@ namespace OS.OBDII.ViewModels
                 if (matchingNodes.Count > 0)
                 {
                     Console.WriteLine($"Engine Size: {matchingNodes[0].InnerText}");
-                    // The value is parsed with the device's current culture, so where the decimal
-                    // separator is a comma a reply like "2.5" may fail or give a different number.
-                    if (double.TryParse(matchingNodes[0].InnerText, out engineLiters))
+                    // The registry writes the value with a dot, whatever the device's culture.
+                    if (double.TryParse(matchingNodes[0].InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out engineLiters))
                             OnPropertyChanged(nameof(EngineLiters));
                 }
 

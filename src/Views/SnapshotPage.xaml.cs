@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Microsoft.Extensions.Logging;
 using System.Text;
 using OS.OBDII.ViewModels;
 
@@ -75,7 +76,8 @@ public partial class SnapshotPage : ContentPage
                             }
                             catch (Exception ex)
                             {
-                                string tmp = ex.Message;
+                                AppShellModel.Instance.LogService.AppendLog(LogLevel.Error, $"SnapshotPage.OnViewModelEvent(...) - VIN lookup page: {ex.Message}");
+                                ((CommViewModel)BindingContext).ErrorExists = true;
                             }
                             break;
                         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using OS.OBDII.Models;
 using OS.OBDII.ViewModels;
 using OS.OBDII.Views;
@@ -34,6 +35,23 @@ public class VehicleJobTests
         Wait(() => !vm.IsLive && !vm.IsCommunicating);
         Ui(() => vm.Stop());
         Wait(() => CurrentPage is LiveHomePage);
+    }
+
+    [Fact]
+    public void OBDIIPidsPlotsEnglishUnitsOnTheEnglishScale()
+    {
+        var page = OpenFromLiveData<OBD2PIDSPage>("OBDII PIDS");
+        var vm = (OBD2PIDSViewModel)page.BindingContext;
+        Wait(() => vm.StatusMessage == "Ready" && vm.SupportedPIDS.Count > 10);
+        Ui(() => { vm.UseMetric = false; vm.UsePlots = true; vm.SupportedPIDS.Single(p => p.Code == 0x05).IsSelected = true; });
+        Tap("Start");
+        Wait(() => vm.PlotData.Count == 1 && vm.PlotData[0].Points.Count > 0);
+        var axis = Ui(() => { ((OxyPlot.IPlotModel)vm.PlotData[0]).Update(true); return vm.PlotData[0].Axes[1]; });
+        Assert.Equal(-40, axis.ActualMinimum, 3);
+        Assert.Equal(419, axis.ActualMaximum, 3);
+        Tap("Stop");
+        Wait(() => !vm.IsCommunicating);
+        Ui(() => { vm.UseMetric = true; vm.Stop(); });
     }
 
     [Fact]
@@ -119,11 +137,21 @@ public class VehicleJobTests
     [Fact]
     public void VinLookupDecodesReadsAndRejects()
     {
+        Window();
         var vm = new VINLookupViewModel(AppShellModel.Instance, "");
         Ui(() => vm.ModelEvent += (s, e) => { });
         vm.VIN = "1G1ZD5STXJF123456";
-        vm.LookupVINCommand.Execute(null);
-        Wait(() => vm.Make == "CHEVROLET" && vm.EngineCylinders == 4);
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            vm.LookupVINCommand.Execute(null);
+            Wait(() => vm.Make == "CHEVROLET" && vm.EngineCylinders == 4);
+            Assert.Equal(1.5, vm.EngineLiters);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
         vm.VIN = "1G1ZD5ST0JF123456";
         vm.LookupVINCommand.Execute(null);
         Wait(() => vm.StatusMessage == "Invalid VIN" && vm.Make == "");

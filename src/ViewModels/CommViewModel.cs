@@ -56,14 +56,14 @@ namespace OS.OBDII.ViewModels
         /// <summary>
         /// Restarts the reply timeout; a reply that arrived also resets the retries.
         /// </summary>
-        public void ResetCommTimout(bool resetRetries = true)
+        public void ResetCommTimeout(bool resetRetries = true)
         {
             if (resetRetries)
                 _RetryCounter = 0;
             _CommTimer.Change(CommTimeoutMilliseconds, Timeout.Infinite);
         }
 
-        public void CancelCommTimout()
+        public void CancelCommTimeout()
         {
             _CommTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
@@ -120,13 +120,13 @@ namespace OS.OBDII.ViewModels
             _LastSentCommand = request;
             DataIsTransmitting = true;
             // Every request waits for its reply; the retries counted so far are kept.
-            ResetCommTimout(false);
+            ResetCommTimeout(false);
             await AppShell.CommunicationService.Send(request);
         }
 
         public virtual void CloseCommService()
         {
-            CancelCommTimout();
+            CancelCommTimeout();
             IsConnecting = false;
             AppShell.CommunicationService.Close();
         }

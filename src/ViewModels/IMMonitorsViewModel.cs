@@ -93,7 +93,7 @@ namespace OS.OBDII.ViewModels
          // resets the count).
          if (_RetryCounter++ < 5)
          {
-            ResetCommTimout(false);
+            ResetCommTimeout(false);
             if (AppShellModel.Instance.CommunicationService.IsConnected)
             {
                switch (OBD2Adapter.CurrentQueueSet)
@@ -116,7 +116,7 @@ namespace OS.OBDII.ViewModels
             MainThread.InvokeOnMainThreadAsync(ReadinessMonitors.Clear);
             CloseCommService();
             RunButtonText = "Start";
-            CancelCommTimout();
+            CancelCommTimeout();
             CanStartStop = true;
 
             EmptyGridMessage = StatusMessage = "No Response From Vehicle";
@@ -225,7 +225,7 @@ namespace OS.OBDII.ViewModels
                   }
                   else
                   {
-                     CancelCommTimout();
+                     CancelCommTimeout();
 
                      RunButtonText = "Go";
                   }
@@ -238,7 +238,7 @@ namespace OS.OBDII.ViewModels
                   OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
                   AppShellModel.Instance.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
 
-                  CancelCommTimout();
+                  CancelCommTimeout();
 
                   RunButtonText = "Go";
 
@@ -328,7 +328,7 @@ namespace OS.OBDII.ViewModels
                         break;
                      }
 
-                     CancelCommTimout();
+                     CancelCommTimeout();
                      _RetryCounter = 0;
 
                      // A stop request is honored only once a full response has arrived, so the
@@ -589,7 +589,7 @@ namespace OS.OBDII.ViewModels
             string? request = OBD2Adapter.GetNextQueuedRequest(true, true);
             if (request != null)
             {
-               ResetCommTimout(true);
+               ResetCommTimeout(true);
 
                await SendRequest(request);
             }
@@ -640,7 +640,7 @@ namespace OS.OBDII.ViewModels
 
             if (request != null)
             {
-               ResetCommTimout(true);
+               ResetCommTimeout(true);
 
                await SendRequest(request);
             }

@@ -281,7 +281,7 @@ namespace OS.OBDII.ViewModels
 				// During setup the timer is just restarted.
 				if (_RetryCounter++ < 5)
 				{
-					ResetCommTimout(false);
+					ResetCommTimeout(false);
 					if (AppShellModel.Instance.CommunicationService.IsConnected)
 					{
 						if (OBD2Adapter.CurrentQueueSet == QueueSets.normal)
@@ -306,7 +306,7 @@ namespace OS.OBDII.ViewModels
 		/// </summary>
 		public override void CloseCommService()
 		{
-			base.CancelCommTimout();
+			base.CancelCommTimeout();
 			base.CloseCommService();
 			this.RunButtonText = "Start";
 			this.IsPaused = false;
@@ -446,7 +446,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedRequest();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -797,7 +797,7 @@ namespace OS.OBDII.ViewModels
 							}
 							break;
 						case OBD2AdapterEventTypes.ECUList:
-							CancelCommTimout();
+							CancelCommTimeout();
 							var str = string.Empty;
 							SelectedPIDS.OrderBy(p => monitorGridTitle);
 							IsBusy = true;
@@ -924,7 +924,7 @@ namespace OS.OBDII.ViewModels
 							return;
 						}
 						
-						ResetCommTimout(true);
+						ResetCommTimeout(true);
 
 						switch (OBD2Adapter.CurrentQueueSet)
 						{
@@ -996,7 +996,7 @@ namespace OS.OBDII.ViewModels
 										// PID.
 										if (this.IsPaused)
 										{
-											CancelCommTimout();
+											CancelCommTimeout();
 											LivePIDRequestIndex = 0;
 											rawStringData.Clear();
 											return;
@@ -1096,7 +1096,7 @@ namespace OS.OBDII.ViewModels
 						}
 						break;
 					case CommunicationEvents.ConnectionClosed:
-						CancelCommTimout();
+						CancelCommTimeout();
 						// Both handlers are detached, so this view model processes no events that
 						// arrive after the close.
 						OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
@@ -1187,7 +1187,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedRequest();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -1199,7 +1199,7 @@ namespace OS.OBDII.ViewModels
 		public ICommand InitializeDeviceCommand => new Command(
 			async () => {
 				await Task.Run(() => {
-					ResetCommTimout();
+					ResetCommTimeout();
 					Initialize();
 				});
 			},
@@ -1331,7 +1331,7 @@ namespace OS.OBDII.ViewModels
 					{
 						await ResetPlots();
 					}
-					ResetCommTimout();
+					ResetCommTimeout();
 				}
 				else
 				{
@@ -1403,7 +1403,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedCommand();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -1428,7 +1428,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedCommand();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -1582,7 +1582,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedCommand();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -1610,7 +1610,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedCommand();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});
@@ -1633,7 +1633,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedCommand();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					// Reset only once a request is actually sent. If no command exists the event
 					// stays set, and GetO2Locations does not wait.
 					SupportedPidsLoaded.Reset();
@@ -1656,7 +1656,7 @@ namespace OS.OBDII.ViewModels
 				string nextCommand = OBD2Adapter.GetNextQueuedRequest();
 				if (nextCommand != null)
 				{
-					ResetCommTimout();
+					ResetCommTimeout();
 					await SendRequest(nextCommand);
 				}
 			});

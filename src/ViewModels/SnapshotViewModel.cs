@@ -94,7 +94,7 @@ namespace OS.OBDII.ViewModels
             string request = OBD2Adapter.GetNextQueuedRequest();
             if (request != null)
             {
-                ResetCommTimout();
+                ResetCommTimeout();
                 await SendRequest(request);
             }
         });
@@ -109,7 +109,7 @@ namespace OS.OBDII.ViewModels
                 case CommunicationEvents.DataReceived:
                     if (!TakeReply(e.data, out string reply))
                         return;
-                    ResetCommTimout(true);
+                    ResetCommTimeout(true);
                     OBD2Adapter.ParseResponse(reply);
                     string request = OBD2Adapter.GetNextQueuedRequest(true);
                     if (request != null)
@@ -122,7 +122,7 @@ namespace OS.OBDII.ViewModels
                 case CommunicationEvents.ConnectionClosed:
                     OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
                     AppShell.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
-                    CancelCommTimout();
+                    CancelCommTimeout();
                     IsCommunicating = false;
                     ActivityLEDOff();
                     if (!ErrorExists)
@@ -169,7 +169,7 @@ namespace OS.OBDII.ViewModels
             ActivityLEDOff();
             if (_RetryCounter++ < 5)
             {
-                ResetCommTimout(false);
+                ResetCommTimeout(false);
                 return;
             }
             _RetryCounter = 0;

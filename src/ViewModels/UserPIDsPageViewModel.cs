@@ -200,7 +200,7 @@ namespace OS.OBDII.ViewModels
             {
                 StatusMessage = "Resetting device...";
                 OBD2Adapter.CreateQueue(QueueSets.resetAdapter);
-                ResetCommTimout();
+                ResetCommTimeout();
                 await SendRequest(OBD2Adapter.GetNextQueuedRequest());
             }));
             _RetryCounter = 0;
@@ -239,7 +239,7 @@ namespace OS.OBDII.ViewModels
                 case CommunicationEvents.DataReceived:
                     if (!TakeReply(e.data, out string reply))
                         return;
-                    ResetCommTimout(true);
+                    ResetCommTimeout(true);
                     if (OBD2Adapter.CurrentQueueSet == QueueSets.normal && OBD2Adapter.CurrentRequest == DeviceRequestType.spn && SelectedPIDS.Count > 0)
                     {
                         var pid = (UserPID)SelectedPIDS[pollIndex % SelectedPIDS.Count];
@@ -264,7 +264,7 @@ namespace OS.OBDII.ViewModels
                 case CommunicationEvents.ConnectionClosed:
                     OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
                     AppShell.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
-                    CancelCommTimout();
+                    CancelCommTimeout();
                     ActivityLEDOff();
                     IsCommunicating = false;
                     IsLive = false;
@@ -305,7 +305,7 @@ namespace OS.OBDII.ViewModels
             ActivityLEDOff();
             if (_RetryCounter++ < 5)
             {
-                ResetCommTimout(false);
+                ResetCommTimeout(false);
                 if (_LastSentCommand != null)
                     Task.Run(() => SendRequest(_LastSentCommand));
                 return;

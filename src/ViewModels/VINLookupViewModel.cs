@@ -141,7 +141,7 @@ namespace OS.OBDII.ViewModels
             // up.
             if (_RetryCounter++ < 5)
             {
-                ResetCommTimout(false);
+                ResetCommTimeout(false);
 
                 if (AppShellModel.Instance.CommunicationService.IsConnected)
                 {
@@ -250,7 +250,7 @@ namespace OS.OBDII.ViewModels
                         OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
                         AppShellModel.Instance.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
 
-                        CancelCommTimout();
+                        CancelCommTimeout();
 
                         // The button and busy flags bound to the UI are set on the main thread,
                         // because Close events can arrive on a communication thread.
@@ -299,7 +299,7 @@ namespace OS.OBDII.ViewModels
                         }
                         else
                         {
-                            ResetCommTimout(true);
+                            ResetCommTimeout(true);
 
                             // StopAll is checked only after a complete reply, so a stop request
                             // takes effect at the next prompt and never in the middle of a reply.
@@ -407,7 +407,7 @@ namespace OS.OBDII.ViewModels
                                             // The queue is empty at this point, so the timeout is
                                             // cancelled before the final reply is handled, and the
                                             // session is always closed whatever the outcome.
-                                            CancelCommTimout();
+                                            CancelCommTimeout();
                                             if (OBD2Adapter.CurrentRequest == DeviceRequestType.PID_09_VINCALID)
                                             {
                                                 if (string.IsNullOrEmpty(rawStringData.ToString()))
@@ -502,7 +502,7 @@ namespace OS.OBDII.ViewModels
                 string buffer = OBD2Adapter.GetNextQueuedRequest(true, true);
                 if (buffer != null)
                 {
-                    ResetCommTimout(true);
+                    ResetCommTimeout(true);
                     await SendRequest(buffer);
                 }
             });
@@ -547,7 +547,7 @@ namespace OS.OBDII.ViewModels
 
                 if (buffer != null)
                 {
-                    ResetCommTimout(true);
+                    ResetCommTimeout(true);
                     await SendRequest(buffer);
                 }
             });
@@ -716,7 +716,7 @@ namespace OS.OBDII.ViewModels
             ActionQueue.Enqueue(this.InitializeDevice());
             VIN = string.Empty;
             this.StatusMessage = "Reading VIN...";
-            ResetCommTimout(true);
+            ResetCommTimeout(true);
             if (resetRetries)
                 ConnectTimeoutCount = 0;
             Open();

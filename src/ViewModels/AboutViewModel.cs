@@ -97,10 +97,10 @@ namespace OS.OBDII.ViewModels
             get
             {
                 double screenWidthPixels = AppShellModel.Instance.DeviceScreenWidth;
-                double screenDensdity = AppShellModel.Instance.DeviceScreenDPI;
+                double screenDensity = AppShellModel.Instance.DeviceScreenDPI;
                 // Pixels divided by density give a device-independent width, e.g. 1080 / 2.625 ≈
                 // 411.4, so the button is about 275.7 wide.
-                double screenWidth = screenWidthPixels / screenDensdity;
+                double screenWidth = screenWidthPixels / screenDensity;
                 // Above 2000 the width is fixed at 500 instead of scaling.
                 if (screenWidth > 2000)
                 {

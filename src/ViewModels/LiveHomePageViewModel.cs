@@ -17,7 +17,7 @@ namespace OS.OBDII.ViewModels
     {
         private Thickness _controlsPadding = new (0);
 
-        private Random r = new Random();
+        private Random random = new Random();
 
         private DataPlotModel dataPlotModel;
 
@@ -247,7 +247,7 @@ namespace OS.OBDII.ViewModels
             PlotModel = new DataPlotModel("Time");
             PlotModel.TextColor = OxyColor.FromArgb(221, 0,0,0);
             PlotModel.PlotAreaBorderThickness = new OxyThickness(1, 0, 1, 0);
-            PlotModel.PlotMargins = new OxyThickness(10, 0, 00, 00);
+            PlotModel.PlotMargins = new OxyThickness(10, 0, 0, 0);
             PlotModel.Padding = new OxyThickness(7);
             PlotModel.Title = "Input Data";
             PlotModel.TitleHorizontalAlignment = OxyPlot.TitleHorizontalAlignment.CenteredWithinPlotArea;
@@ -269,7 +269,7 @@ namespace OS.OBDII.ViewModels
             _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
             // Next's upper bound is exclusive, so Y falls in -10..9.
-            plotYVal = r.Next(-10, 10);
+            plotYVal = random.Next(-10, 10);
 
             // X is seconds since the stopwatch restarted. For example, 2500 ms elapsed plots at X
             // = 2.5.
@@ -322,7 +322,7 @@ namespace OS.OBDII.ViewModels
                 {
                     // Next(-100, 100) gives -100..99, so after dividing by 100, Y lies in
                     // -1.00..0.99.
-                    plotYVal = r.Next(-100, 100);
+                    plotYVal = random.Next(-100, 100);
 
                     plotYVal /= 100;
 

@@ -104,7 +104,7 @@ public partial class AboutPage : ContentPage
             case Models.ViewModelEventEventTypes.Navigate:
                 if (e.dataObject as string == "HomePage")
                 {
-                    AppShellModel.Instance.LogService.AppendLog(LogLevel.Debug, "AboutPOnViewModelEvent(...) - navigate to home page");
+                    AppShellModel.Instance.LogService.AppendLog(LogLevel.Debug, "AboutPage.OnViewModelEvent(...) - navigate to home page");
                     // The pop is not awaited and runs without animation.
                     Navigation.PopAsync(false);
 

@@ -149,9 +149,9 @@ namespace OS.OBDII.ViewModels
 
             foreach (var newTest in e.mode06Results)
             {
-               var pidCat = ReadinessMonitors.Where(oldTest => oldTest.Code == newTest.Code).FirstOrDefault();
+               var shownTest = ReadinessMonitors.Where(oldTest => oldTest.Code == newTest.Code).FirstOrDefault();
 
-               if (pidCat == null)
+               if (shownTest == null)
                {
                   // In not-ready-only mode, completed tests are never added and, if already shown,
                   // are left in CodesToRemove and so removed.
@@ -310,7 +310,7 @@ namespace OS.OBDII.ViewModels
                   // marks a complete response.
                   rawStringData.Append(Encoding.UTF8.GetString(e.data));
                   ActivityLEDOff();
-                  if ((char)e.data[e.data.Length - 1] == '>')
+                  if (e.data[e.data.Length - 1] == OBD2Device.PROMPT)
                   {
                      // Check for Dongle messages.
                      if (OBD2Device.CheckForDongleMessages(rawStringData.ToString(), out string errMessage, true))
@@ -467,7 +467,7 @@ namespace OS.OBDII.ViewModels
                                  case DeviceRequestType.SetProtocol:
                                     // The protocol number is appended in hexadecimal, e.g. Id 6
                                     // gives "6" and Id 10 gives "A".
-                                    await SendRequest($"{sendCommand}{SelectedProtocol.Id:X}{'\r'}");
+                                    await SendRequest($"{sendCommand}{SelectedProtocol.Id:X}\r");
                                     break;
                                  case DeviceRequestType.RequestDefaultData:
                                     if (AppShellModel.Instance.UseHeader)
@@ -478,17 +478,17 @@ namespace OS.OBDII.ViewModels
                                           // Uses the last six characters as the header; e.g.
                                           // "18DB33F1" gives "DB33F1" while "18" was used as
                                           // priority above.
-                                          string canId = AppShellModel.Instance.UserCANID[^6..].ToString();
+                                          string canId = AppShellModel.Instance.UserCANID[^6..];
 
-                                          await SendRequest($"{sendCommand}{canId}{'\r'}");
+                                          await SendRequest($"{sendCommand}{canId}\r");
                                        }
                                        else
                                        {
                                           // Shorter IDs are left-padded to six digits, e.g. "7DF"
                                           // becomes "0007DF".
-                                          string tmpCanId = AppShellModel.Instance.UserCANID.PadLeft(6, '0').ToString();
+                                          string canId = AppShellModel.Instance.UserCANID.PadLeft(6, '0');
 
-                                          await SendRequest($"{sendCommand}{tmpCanId}{'\r'}");
+                                          await SendRequest($"{sendCommand}{canId}\r");
                                        }
                                     }
                                     else
@@ -513,15 +513,15 @@ namespace OS.OBDII.ViewModels
 
                                        OBD2Adapter.CurrentRequest = DeviceRequestType.ResetELM;
 
-                                       await SendRequest($"{OBD2Device.ELM327CommandDictionary[DeviceRequestType.ResetELM].Code}{'\r'}");
+                                       await SendRequest($"{OBD2Device.ELM327CommandDictionary[DeviceRequestType.ResetELM].Code}\r");
                                     }
                                     break;
                                  case DeviceRequestType.SetTimeout:
                                     // Sends the timeout argument as the literal hex value 80.
-                                    await SendRequest($"{sendCommand}80{'\r'}");
+                                    await SendRequest($"{sendCommand}80\r");
                                     break;
                                  default:
-                                    await SendRequest($"{sendCommand}{'\r'}");
+                                    await SendRequest($"{sendCommand}\r");
                                     break;
                               }
                            }
@@ -553,7 +553,7 @@ namespace OS.OBDII.ViewModels
 
                               OBD2Adapter.CurrentRequest = DeviceRequestType.ResetELM;
 
-                              await SendRequest($"{OBD2Device.ELM327CommandDictionary[DeviceRequestType.ResetELM].Code}{'\r'}");
+                              await SendRequest($"{OBD2Device.ELM327CommandDictionary[DeviceRequestType.ResetELM].Code}\r");
                            }
                            break;
                         default: break;

@@ -44,7 +44,6 @@ namespace OS.OBDII.ViewModels
 		private ObservableCollection<IPid> supportedPIDS;
 		private int requestPlotIndex;
 		private int LivePIDRequestIndex;
-		private IPid tmpPid;
 		private bool IsPaused;
 		private StringBuilder sb = new StringBuilder();
 		private object _PlotsLock = new object();
@@ -253,7 +252,7 @@ namespace OS.OBDII.ViewModels
 			this.SelectedPIDS = new ObservableCollection<IPid>();
 			this.PlotData = new ObservableCollection<DataPlotModel>();
 			this.IsPaused = false;
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < PlotArray.Length; i++)
 			{
 				// The four plot models are created once and reused. StartListening assigns them to
 				// the first four plottable selections.
@@ -481,12 +480,11 @@ namespace OS.OBDII.ViewModels
 			}
 			OBD2Adapter.CurrentRequest = DeviceRequestType.spn;
 			// LivePIDRequestIndex must be below SelectedPIDS.Count.
-			tmpPid = SelectedPIDS[LivePIDRequestIndex];
-			OBD2Adapter.CurrentLivePIDRequest = (int)tmpPid.Code;
+			IPid pid = SelectedPIDS[LivePIDRequestIndex];
+			OBD2Adapter.CurrentLivePIDRequest = (int)pid.Code;
 			// Builds service 01, the two-digit lower-case hex code, then ResponseByteCount and a
 			// carriage return. For example, code 0x0C with a count of 1 gives "010c1\r".
-			await SendRequest($"01{tmpPid.Code:x2}{tmpPid.ResponseByteCount}\r");
-			tmpPid = null;
+			await SendRequest($"01{pid.Code:x2}{pid.ResponseByteCount}\r");
 		}
 		/// <summary>
 		/// Advances the round-robin index through SelectedPIDS. Entries whose code has any bit in
@@ -621,32 +619,32 @@ namespace OS.OBDII.ViewModels
 												{
 													uint expandedBit = 0x8000U;
 													IPid nextPid = null;
-													FuelSystemStatus[] Status = dataObject as FuelSystemStatus[];
-													if (Status == null)
+													FuelSystemStatus[] statuses = dataObject as FuelSystemStatus[];
+													if (statuses == null)
 														break;
-													if (Status.Count() >= 1)
+													if (statuses.Count() >= 1)
 													{
-														if (Status[0].Active)
+														if (statuses[0].Active)
 														{
 															nextPid = SelectedPIDS.FirstOrDefault(p => p.Code == code);
 															if (nextPid != null)
 															{
 																nextPid.Name = "Fuel1Status";
 																nextPid.Description = "Fuel System 1 Status";
-																nextPid.Value = (dataObject as FuelSystemStatus[])[0];
+																nextPid.Value = statuses[0];
 															}
 														}
 													}
 													uint nextExpandedCode = code | expandedBit;
-													if (Status.Count() >= 2)
-														if (Status[1].Active)
+													if (statuses.Count() >= 2)
+														if (statuses[1].Active)
 														{
 															nextPid = SelectedPIDS.FirstOrDefault(p => p.Code == nextExpandedCode);
 															if (nextPid == null)
 															{
 																var sPid = new PID(nextExpandedCode, "Fuel2Status", "Fuel System 2 Status", typeof(string), (i) => i, active: true)
 																{
-																	Value = (dataObject as FuelSystemStatus[])[1]
+																	Value = statuses[1]
 																};
 																// Expanded entries are inserted after tPid, never
 																// before it, so LivePIDRequestIndex still points at
@@ -654,41 +652,41 @@ namespace OS.OBDII.ViewModels
 																selectedPIDS.Insert(selectedPIDS.IndexOf(tPid) + 1, sPid);
 															} else
 															{
-																nextPid.Value = (dataObject as FuelSystemStatus[])[1];
+																nextPid.Value = statuses[1];
 															}
 														}
 													nextExpandedCode = code | (expandedBit >> 1);
-													if (Status.Count() >= 3)
-														if (Status[2].Active)
+													if (statuses.Count() >= 3)
+														if (statuses[2].Active)
 														{
 															nextPid = SelectedPIDS.FirstOrDefault(p => p.Code == nextExpandedCode);
 															if (nextPid == null)
 															{
 																var sPid3 = new PID(nextExpandedCode | 0x4000, "Fuel3Status", "Fuel System 3 Status", typeof(string), (i) => i, active: true)
 																{
-																	Value = (dataObject as FuelSystemStatus[])[2]
+																	Value = statuses[2]
 																};
 																selectedPIDS.Insert(selectedPIDS.IndexOf(tPid) + 2, sPid3);
 															} else
 															{
-																nextPid.Value = (dataObject as FuelSystemStatus[])[2];
+																nextPid.Value = statuses[2];
 															}
 														}
 													nextExpandedCode = code | (expandedBit >> 2);
-													if (Status.Count() >= 4)
-														if (Status[3].Active)
+													if (statuses.Count() >= 4)
+														if (statuses[3].Active)
 														{
 															nextPid = SelectedPIDS.FirstOrDefault(p => p.Code == nextExpandedCode);
 															if (nextPid == null)
 															{
 																var sPid4 = new PID(nextExpandedCode | 0x2000, "Fuel4Status", "Fuel System 4 Status", typeof(string), (i) => i, active: true)
 																{
-																	Value = (dataObject as FuelSystemStatus[])[3]
+																	Value = statuses[3]
 																};
 																selectedPIDS.Insert(selectedPIDS.IndexOf(tPid) + 3, sPid4);
 															} else
 															{
-																nextPid.Value = (dataObject as FuelSystemStatus[])[3];
+																nextPid.Value = statuses[3];
 															}
 														}
 												} catch (Exception)
@@ -798,8 +796,6 @@ namespace OS.OBDII.ViewModels
 							break;
 						case OBD2AdapterEventTypes.ECUList:
 							CancelCommTimeout();
-							var str = string.Empty;
-							SelectedPIDS.OrderBy(p => monitorGridTitle);
 							IsBusy = true;
 							// Only the ECU with the smallest Id supplies supported PIDs.
 							var v = OBD2Adapter.ECUList.Where(v => v.Id == OBD2Adapter.ECUList.Min(vEcu => vEcu.Id)).FirstOrDefault();
@@ -830,15 +826,14 @@ namespace OS.OBDII.ViewModels
 							SupportedPidsLoaded.Set();
 							Negotiating = false;
 							OnPropertyChanged(nameof(CanRefreshSupportedPIDS));
-							var c = CanRefreshSupportedPIDS;
 							break;
 						case OBD2AdapterEventTypes.PropertyChanged:
 							try
 							{
 								// Sets a property of this view model by name. Unknown names or
 								// mismatched value types are ignored.
-								var thisView = this.GetType().GetProperty(e.propertyName);
-								thisView.SetValue(this, e.dataObject);
+								var property = this.GetType().GetProperty(e.propertyName);
+								property.SetValue(this, e.dataObject);
 							} catch (Exception)
 							{}
 							break;
@@ -871,7 +866,6 @@ namespace OS.OBDII.ViewModels
 		{
 			try
 			{
-				tmpPid = null;
 				string nextCommand;
 				switch (e.Event)
 				{
@@ -909,8 +903,8 @@ namespace OS.OBDII.ViewModels
 						rawStringData.Append(System.Text.Encoding.UTF8.GetString(e.data));
 
 						// Replies can arrive in several chunks. They pile up in rawStringData, and
-						// nothing is parsed until a chunk ends with byte 62.
-						if (e.data[e.data.Length - 1] != 62)
+						// nothing is parsed until a chunk ends with the prompt.
+						if (e.data[e.data.Length - 1] != OBD2Device.PROMPT)
 							return;
 
 						// Any adapter message ends the session with the message shown, and the
@@ -973,9 +967,7 @@ namespace OS.OBDII.ViewModels
 								switch (OBD2Adapter.CurrentRequest)
 								{
 									case DeviceRequestType.requestCanHeader:
-										string tmpCANID;
-										tmpCANID = PowerTrainECUID.ToString("X");
-										nextCommand = OBD2Device.CreateRequest(OBD2Device.ServiceModes[0], DeviceRequestType.requestModuleId, true, tmpCANID);
+										nextCommand = OBD2Device.CreateRequest(OBD2Device.ServiceModes[0], DeviceRequestType.requestModuleId, true, PowerTrainECUID.ToString("X"));
 										OBD2Adapter.CurrentRequest = DeviceRequestType.requestModuleId;
 										await SendRequest(nextCommand);
 										break;
@@ -1051,12 +1043,12 @@ namespace OS.OBDII.ViewModels
 													// The header suffix is always six characters.
 													// "18DB33F1" gives "DB33F1", and "7E0" is padded to
 													// "0007E0".
-													string suffix = AppShellModel.Instance.UserCANID.Substring(AppShellModel.Instance.UserCANID.Length - 6).ToString();
+													string suffix = AppShellModel.Instance.UserCANID.Substring(AppShellModel.Instance.UserCANID.Length - 6);
 													await SendRequest($"{nextCommand}{suffix}\r");
 												} else
 												{
-													string altSuffix = AppShellModel.Instance.UserCANID.PadLeft(6, '0').ToString();
-													await SendRequest($"{nextCommand}{altSuffix}\r");
+													string suffix = AppShellModel.Instance.UserCANID.PadLeft(6, '0');
+													await SendRequest($"{nextCommand}{suffix}\r");
 												}
 												break;
 											} else
@@ -1101,7 +1093,7 @@ namespace OS.OBDII.ViewModels
 						// arrive after the close.
 						OBD2Adapter.OBD2AdapterEvent -= OnAdapterEvent;
 						AppShellModel.Instance.CommunicationService.CommunicationEvent -= OnCommunicationEvent;
-						TimerCallback cb = delegate (object state)
+						await MainThread.InvokeOnMainThreadAsync(() =>
 						{
 							RunButtonText = "Start";
 							IsBusy = false;
@@ -1114,8 +1106,7 @@ namespace OS.OBDII.ViewModels
 								StatusMessage = "Ready";
 								SendHapticFeedback();
 							}
-						};
-						await MainThread.InvokeOnMainThreadAsync(() => cb(null));
+						});
 						SupportedPIDSelectionChanged(null, null);
 						ActivityLEDOff();
 						break;
@@ -1464,7 +1455,6 @@ namespace OS.OBDII.ViewModels
 					OnPropertyChanged(nameof(PlotHeight));
 					OnPropertyChanged(nameof(PlottablePidsSelected));
 				});
-				uint selPidIdx = 0;
 				int plotIndex = 0;
 				SupportedPIDS.Where(p => p.IsSelected).ToList().ForEach(sel =>
 				{
@@ -1490,7 +1480,7 @@ namespace OS.OBDII.ViewModels
 							selectedPIDS.Add(sel);
 							PidSelectedMap.Add(sel.Code, sel.Code);
 						});
-						if (plotIndex < 4 && sel.CanPlot)
+						if (plotIndex < PlotArray.Length && sel.CanPlot)
 						{
 							PlotArray[plotIndex].Id = sel.Code;
 							PlotArray[plotIndex].Title = sel.Name;
@@ -1511,7 +1501,6 @@ namespace OS.OBDII.ViewModels
 							}).Wait();
 						}
 					}
-					selPidIdx += 8;
 				});
 				plotArraySync.Set();
 				OBD2Adapter.CurrentQueueSet = QueueSets.normal;

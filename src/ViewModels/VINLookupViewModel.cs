@@ -350,7 +350,7 @@ namespace OS.OBDII.ViewModels
                                         sb.Append($"ATCP{AppShellModel.Instance.UserCANID[0..2].PadLeft(2, '0')}");
                                         sb.Append('\r');
                                         await SendRequest(sb.ToString());
-                                        OBD2Adapter.CurrentRequest = (DeviceRequestType)(-1);
+                                        OBD2Adapter.CurrentRequest = DeviceRequestType.None;
                                     }
                                     else
                                     {
@@ -365,14 +365,14 @@ namespace OS.OBDII.ViewModels
                                                         {
                                                             // Only the last six characters fit the header
                                                             // command; "18DAF110" becomes "DAF110".
-                                                            string smallID = AppShellModel.Instance.UserCANID[^6..].ToString();
+                                                            string smallID = AppShellModel.Instance.UserCANID[^6..];
                                                             await SendRequest($"{buffer}{smallID}\r");
                                                         }
                                                         else
                                                         {
                                                             // Shorter IDs are zero-padded to six characters, so
                                                             // "7E0" is sent as "0007E0".
-                                                            string smallID = AppShellModel.Instance.UserCANID.PadLeft(6, '0').ToString();
+                                                            string smallID = AppShellModel.Instance.UserCANID.PadLeft(6, '0');
                                                             await SendRequest($"{buffer}{smallID}\r");
                                                         }
                                                     }
@@ -668,8 +668,8 @@ namespace OS.OBDII.ViewModels
         public bool CanSend { get => canSend; set => SetProperty(ref canSend, value); }
         private bool canStop = false;
         public bool CanStop { get => canStop; set => SetProperty(ref canStop, value); }
-        private bool canOpenClose = true;
-        public bool CanStartStop { get => canOpenClose; set => SetProperty(ref canOpenClose, value); }
+        private bool canStartStop = true;
+        public bool CanStartStop { get => canStartStop; set => SetProperty(ref canStartStop, value); }
         private string runButtonText = "Go";
         public string RunButtonText { get => runButtonText; set => SetProperty(ref runButtonText, value); }
 

@@ -71,8 +71,7 @@ public partial class VINLookupPage : ContentPage
 
     private void OnViewModelEvent(object sender, ViewModelEventArgs e)
     {
-        var arg = e.EventType;
-        switch (arg)
+        switch (e.EventType)
         {
             // An "Exit" request arrives as a NavigationRequest event carrying the string "Exit"; any
             // other payload is ignored.

@@ -775,16 +775,16 @@ namespace OS.OBDII.ViewModels
 									case 6:
 										// Codes 6 to 9 need a response count of 2. The lines below
 										// then set 2 for every info code found.
-										_ = supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
+										supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
 										break;
 									case 7:
-										_ = supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
+										supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
 										break;
 									case 8:
-										_ = supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
+										supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
 										break;
 									case 9:
-										_ = supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
+										supportedPIDS.Where(p => p.Code == code).FirstOrDefault().ResponseByteCount = 2;
 										break;
 								}
 								var vPid = SupportedPIDS.FirstOrDefault(p => p.Code == code);
